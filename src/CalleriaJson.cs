@@ -4,8 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Web.Script.Serialization;
-using CalleriaSoft.Common;
-using CalleriaSoft.Utilities;
 
 namespace Calleria.Tools.Common
 {

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Data;
 using Newtonsoft.Json;
-using CalleriaSoft.Common;
-using CalleriaSoft.Utilities;
 using Calleria.DataSync;
 using System.Data.SqlClient;
 using Calleria.Activation;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
-using CalleriaSoft.Common;
-using CalleriaSoft.Utilities;
 using Calleria.Tools.Common;
 using System.Data.SqlClient;
 using Calleria.Activation;
