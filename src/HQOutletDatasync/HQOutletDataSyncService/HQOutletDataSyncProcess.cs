@@ -213,7 +213,7 @@ namespace Calleria.HQOutletDataSyncService
                                     {
                                         if (bs.hodh_id > 0)
                                         {
-                                            if (batchCount.Equals(0))
+                                            if (batchCount.Equals(1))
                                             {
                                                 throw new Exception("HQOutletDataSyncSaveRecivedData Log write from HQOutletDataSyncProcess" + Environment.NewLine + "Table name : " + sTableName + ". URL : " + URL + "/" + sValue + Environment.NewLine + "Responce Json Data : " + stResult + Environment.NewLine + "Responce Exception : " + JsonResultException + Environment.NewLine + "Exception " + ex1.Message);
                                             }
