@@ -72,6 +72,7 @@ namespace Calleria.HQOutletDataSyncService.Tests
         [InlineData("update options set optid=1", "Get", "HQ CRM Id mismatched.")]
         [InlineData("create table item_list (item_id int); update hq_outlet_datasync_header set hodh_table_name='item_list'", "Get", "Primary key is mandatory for data sync. Please add primary key for the table item_list.")]
         [InlineData("create table item_list (item_id int primary key); update hq_outlet_datasync_header set hodh_table_name='item_list'", "Post", "Timestamp field is mandatory. Field not found in item_list")]
+        [InlineData("delete from hq_outlet_datasync_setting", "Get", "refused by the licence server in CRM server.")]
         public void Start_LogsFailure(string sql, string method, string failure)
         {
             using (new StandIns())

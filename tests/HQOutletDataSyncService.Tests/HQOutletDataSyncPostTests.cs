@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Calleria.HQOutletDataSyncService.Tests
+{
+    public class HQOutletDataSyncPostTests
+    {
+        [Fact]
+        public void Start_SendsNewRowsToHQThenLogsNoRecords()
+        {
+            using (StandIns standIns = new StandIns())
+            {
+                Thread thread = null;
+                double interval = 0;
+                new HQOutletDataSyncPost().Start(ref thread, ref interval);
+                thread.Join();
+
+                JArray sent = JArray.Parse(File.ReadAllText(Path.Combine(standIns.HQFolder, "2.json")));
+                Assert.Equal(new[] { "1 Tea 10 True 2026-12-01 09:00 outlet note", "2 Coffee 12.5 True 2026-12-01 09:00 outlet note" },
+                    sent.Select(r => string.Join(" ", r["item_id"], r["item_name"], (decimal)r["item_price"], r["item_active"], ((DateTime)r["item_updated"]).ToString("yyyy-MM-dd HH:mm"), r["item_note"])));
+                Assert.Equal(sent.Max(r => (long)r["timestampvalue"]), HQOutletDataSyncGetTests.query("select hodh_last_recived_timestamp_value from hq_outlet_datasync_header where hodh_id=2").Rows[0][0]);
+
+                thread = null;
+                new HQOutletDataSyncPost().Start(ref thread, ref interval);
+                thread.Join();
+
+                Assert.Equal(2, JArray.Parse(File.ReadAllText(Path.Combine(standIns.HQFolder, "2.json"))).Count);
+                Assert.Contains("No records in outlet server.", StandIns.LogText());
+            }
+        }
+    }
+}
