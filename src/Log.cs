@@ -36,7 +36,7 @@ namespace Calleria.Tools.Common
 
         private void write(string logFile, string name, string message, bool endOfStep)
         {
-            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
+            string folder = Path.Combine(Path.GetDirectoryName(typeof(Log).Assembly.Location), "Log");
             lock (logLock)
             {
                 Directory.CreateDirectory(folder);
