@@ -74,7 +74,7 @@ namespace Calleria.Tools.Common
                                 List_JsonToDataTable.Add(jsonHold);
                             }
                         }
-                        catch (Exception ex)
+                        catch (InvalidCastException ex)
                         {
                             string sc = ex.Message;
                         }
@@ -113,7 +113,7 @@ namespace Calleria.Tools.Common
                 JToken jsonData = JToken.Parse(jsonString);
                 if (jsonData.Type == JTokenType.Object)
                 {
-                    jsonData = new JArray(jsonData.First);
+                    jsonData = new JArray(jsonData);
                 }
                 DataTable dt = jsonData.ToObject<DataTable>();
                 dt.TableName = tableName;

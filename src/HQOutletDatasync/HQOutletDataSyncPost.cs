@@ -87,9 +87,9 @@ namespace Calleria.HQOutletDataSyncService
                     bs.hods_datasync_max_records_count = Convert.ToInt32(dr["hods_datasync_max_records_count"].ToString());
                     long lngHour = 0, lngMinute = 0, lngTimeSpane = 0;
                     double dblTimeSpane = 0;
-                    lngHour = bs.hods_interval_hour * 60;
+                    lngHour = bs.hods_interval_hour * 3600;
                     lngMinute = lngHour + (bs.hods_interval_minute * 60);
-                    lngTimeSpane = bs.hods_interval_seconds + (bs.hods_interval_minute * 60);
+                    lngTimeSpane = bs.hods_interval_seconds + lngMinute;
                     dblTimeSpane = lngTimeSpane * 1000;
                     Interval = dblTimeSpane;
                 }

@@ -60,7 +60,7 @@ namespace Calleria.HQOutletDataSyncService
                             {
                                 string fVal = drF[dc.ColumnName].ToString(); //value from first table
                                 string sVal = dr[dc.ColumnName].ToString(); //value from second table
-                                if (!fVal.Equals(sVal) && !UpdateExcludeColumns.ToLower().Contains(dc.ColumnName.ToLower()))
+                                if (!fVal.Equals(sVal) && !UpdateExcludeColumns.ToLower().Split(',').Select(c => c.Trim()).Contains(dc.ColumnName.ToLower()))
                                 {
                                     listUpdateField.Add(dc.ColumnName + "= @" + dc.ColumnName);
                                     listUpdateValues.Add(new Tuple<string, object>("@" + dc.ColumnName, sVal));
@@ -83,7 +83,7 @@ namespace Calleria.HQOutletDataSyncService
                     foreach (DataColumn dc in FromDatabaseDataTable.Columns)
                     {
                         string sVal = dr[dc.ColumnName].ToString(); //value from second table
-                        if (!InsertExcludeColumns.ToLower().Contains(dc.ColumnName.ToLower()))
+                        if (!InsertExcludeColumns.ToLower().Split(',').Select(c => c.Trim()).Contains(dc.ColumnName.ToLower()))
                         {                                                        
                             listInsertField.Add(dc.ColumnName);
                             listInsertValues.Add(new Tuple<string, object>("@" + dc.ColumnName, sVal));

@@ -24,13 +24,14 @@ namespace Calleria.HQOutletDataSyncService.Tests
         {
             using (new StandIns())
             {
+                SQLCMD.executeScalar("update hq_outlet_datasync_setting set hods_interval_hour=1, hods_interval_minute=1", SQLConnection.getServerConnection(30));
                 Thread thread = null;
                 double interval = 0;
                 new HQOutletDataSyncGet().Start(ref thread, ref interval);
                 thread.Join();
 
-                Assert.Equal(2000, interval);
-                Assert.Equal(new[] { "1 Green Tea 11.00 True 2026-12-10 08:00 outlet note", "2 Coffee 12.50 True 2026-12-01 09:00 outlet note", "3 Juice 15.00 False 2026-12-10 08:00 " },
+                Assert.Equal(3662000, interval);
+                Assert.Equal(new[] { "1 Green Tea 11.00 True 2026-12-10 08:00 outlet note", "2 Coffee 12.50 True 2026-12-01 09:00 outlet note", "3 Juice 15.00 False 2026-12-10 08:00 hq note" },
                     query("select * from items order by item_id").Rows.Cast<DataRow>().Select(r => string.Join(" ", r["item_id"], r["item_name"], r["item_price"], r["item_active"], ((DateTime)r["item_updated"]).ToString("yyyy-MM-dd HH:mm"), r["item_note"])));
                 Assert.Equal(103L, query("select hodh_last_recived_timestamp_value from hq_outlet_datasync_header where hodh_id=1").Rows[0][0]);
                 Assert.Contains("Batch Count 2 saved.", StandIns.LogText());

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Calleria.Tools.Common;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -14,11 +15,13 @@ namespace Calleria.HQOutletDataSyncService.Tests
         {
             using (StandIns standIns = new StandIns())
             {
+                SQLCMD.executeScalar("update hq_outlet_datasync_setting set hods_interval_hour=1", SQLConnection.getServerConnection(30));
                 Thread thread = null;
                 double interval = 0;
                 new HQOutletDataSyncPost().Start(ref thread, ref interval);
                 thread.Join();
 
+                Assert.Equal(3602000, interval);
                 JArray sent = JArray.Parse(File.ReadAllText(Path.Combine(standIns.HQFolder, "2.json")));
                 Assert.Equal(new[] { "1 Tea 10 True 2026-12-01 09:00 outlet note", "2 Coffee 12.5 True 2026-12-01 09:00 outlet note" },
                     sent.Select(r => string.Join(" ", r["item_id"], r["item_name"], (decimal)r["item_price"], r["item_active"], ((DateTime)r["item_updated"]).ToString("yyyy-MM-dd HH:mm"), r["item_note"])));

@@ -50,7 +50,7 @@ namespace Calleria.HQOutletDataSyncService.Tests
             DataTable database = items(new object[] { 1, "Tea", 10m });
             DataTable json = items(new object[] { 1, "Green Tea", 11m }, new object[] { 3, "Juice", 15m });
             string[] keys = { "item_id" };
-            DataTable exclude = excludeColumns("U", " item_name", "I", " item_price");
+            DataTable exclude = excludeColumns("U", " item_name, item_price_hq", "I", " item_price, item_identity");
 
             var queries = HQOutletDatasyncCommon.SplitUpdateInsertDataTable(ref json, ref database, ref keys, ref exclude);
 

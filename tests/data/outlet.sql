@@ -26,4 +26,4 @@ insert into hq_outlet_datasync_url_argument values
     (4, 1, 'select cmp_id from company_master', 4),
     (5, 2, '$hodh_hq_server_data_sync_process_id', 1),
     (6, 2, '$outletcompanyid', 2);
-insert into hq_outlet_data_sync_exclude_column values (1, 1, 'B', 'item_note');
+insert into hq_outlet_data_sync_exclude_column values (1, 1, 'U', 'item_note'), (2, 2, 'I', 'item_name');

@@ -325,8 +325,8 @@ namespace Calleria.HQOutletDataSyncService
 
                 line_number = 11;
                 DataTable GetDataSyncExcludeColumnListDt = SQLDT.dataTable("select hodsec_exclude_statement, stuff((select distinct ', ' + hodsec_field_name " +
-                                                                            " from hq_outlet_data_sync_exclude_column where hodsec_hodh_id=" + hodh_id + " for xml path('')),1,1,'') as hodsec_field_name" +
-                                                                            " from hq_outlet_data_sync_exclude_column group by hodsec_exclude_statement", SQLConnection.getServerConnection(QUERY_TIMEOUT_IN_SECONDS, ""), QUERY_TIMEOUT_IN_SECONDS);
+                                                                            " from hq_outlet_data_sync_exclude_column where hodsec_hodh_id=" + hodh_id + " and hodsec_exclude_statement=e.hodsec_exclude_statement for xml path('')),1,1,'') as hodsec_field_name" +
+                                                                            " from hq_outlet_data_sync_exclude_column e where hodsec_hodh_id=" + hodh_id + " group by hodsec_exclude_statement", SQLConnection.getServerConnection(QUERY_TIMEOUT_IN_SECONDS, ""), QUERY_TIMEOUT_IN_SECONDS);
 
                 line_number = 12;
                 List<Tuple<string, List<Tuple<string, object>>>> query_collection = HQOutletDatasyncCommon.SplitUpdateInsertDataTable(ref diff, ref sourceDb, ref primaryKeyFields, ref GetDataSyncExcludeColumnListDt);
