@@ -113,7 +113,7 @@ namespace Calleria.HQOutletDataSyncService
                                 SP_Parameters.Add("from sys.columns where type_name(system_type_id)<>'timestamp' and object_id=object_id('" + sTableName + "') order by column_id");
                                 object coulumnList = SQLCMD.executeStoreProcedure(ref SP_Parameters, "usp_get_field_value_collection_with_comma", QUERY_TIMEOUT_IN_SECONDS);
 
-                                string queryForPost = "select top " + bs.hods_datasync_max_records_count + " " + coulumnList + ", (" + timeStampColumn + "+0) as timestampvalue from " + sTableName + hodh_join_query_script + " where  (" + timeStampColumn + "+0)>" + lastRecivedTimestampValue + (hodh_post_method_table_where_condition.Trim().Length > 0 ? " and " : "") + hodh_post_method_table_where_condition;
+                                string queryForPost = "select top " + bs.hods_datasync_max_records_count + " " + coulumnList + ", (" + timeStampColumn + "+0) as timestampvalue from " + sTableName + hodh_join_query_script + " where  (" + timeStampColumn + "+0)>" + lastRecivedTimestampValue + (hodh_post_method_table_where_condition.Trim().Length > 0 ? " and " : "") + hodh_post_method_table_where_condition + " order by timestampvalue";
                                 DataTable sourceDataSyncRecords = SQLDT.dataTable(queryForPost, SQLConnection.getServerConnection(QUERY_TIMEOUT_IN_SECONDS, ""), QUERY_TIMEOUT_IN_SECONDS);
 
                                 long newTimeStampValue=0;
