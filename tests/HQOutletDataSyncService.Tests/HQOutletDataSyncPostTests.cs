@@ -16,11 +16,10 @@ namespace Calleria.HQOutletDataSyncService.Tests
             using (StandIns standIns = new StandIns())
             {
                 SQLCMD.executeScalar("update hq_outlet_datasync_setting set hods_interval_hour=1, hods_datasync_max_records_count=1; update items set item_name='Green Tea' where item_id=1", SQLConnection.getServerConnection(30));
-                Thread thread = null;
                 double interval = 0;
                 for (int post = 0; post < 3; post++)
                 {
-                    thread = null;
+                    Thread thread = null;
                     new HQOutletDataSyncPost().Start(ref thread, ref interval);
                     thread.Join();
                 }
