@@ -18,39 +18,39 @@ namespace Calleria.Tools.Common
             DataTable dtHeader = setJsonToDataTable("Header", jsonString);
             List<listJsonDataTable> List_JsonToDataTable = new List<listJsonDataTable>();
             JToken jTokenData = JToken.Parse(jsonString);
-            bool foundheaderprimarykeyname = false;
+            bool foundheaderprimarykeyvalue = false;
             foreach (var item in jTokenData.Children<JObject>())
             {
-                string headerprimarykeyname = "";
+                string headerprimarykeyvalue = "";
                 JavaScriptSerializer jssob = new JavaScriptSerializer();
                 var jsonobs = jssob.Deserialize<Dictionary<string, object>>(item.ToString());
                 foreach (var data in jsonobs)
                 {
-                    string bsgFieldName = data.Key.ToString();
-                    ArrayList jsonsachild = null;
+                    string fieldName = data.Key.ToString();
+                    ArrayList jsonChild = null;
                     if (data.Value != null)
                     {
-                        if (headerPrimaryKeyName.ToLower().Trim().Equals(bsgFieldName.ToLower().Trim()))
-                            headerprimarykeyname = data.Value.ToString();
+                        if (headerPrimaryKeyName.ToLower().Trim().Equals(fieldName.ToLower().Trim()))
+                            headerprimarykeyvalue = data.Value.ToString();
 
                         try
                         {
-                            jsonsachild = (ArrayList)jsonobs[bsgFieldName];
+                            jsonChild = (ArrayList)jsonobs[fieldName];
                             JavaScriptSerializer jssone = new JavaScriptSerializer();
-                            var jarrayone = jssone.Serialize(jsonsachild);
+                            var jarrayone = jssone.Serialize(jsonChild);
 
                             DataTable dt_get_child = setJsonToDataTable(data.Key.ToString(), jarrayone.ToString());
-                            bool hasdata = (dt_get_child.Columns.Count.Equals(0) ? true : false);
+                            bool emptyDataFound = dt_get_child.Columns.Count.Equals(0);
                             dt_get_child.Columns.Add("EmptyDataFound", typeof(bool));
                             dt_get_child.Columns.Add(headerPrimaryKeyName, typeof(System.String));
 
-                            if (headerprimarykeyname.Trim().Length > 0)
-                                foundheaderprimarykeyname = true;
+                            if (headerprimarykeyvalue.Trim().Length > 0)
+                                foundheaderprimarykeyvalue = true;
 
                             foreach (DataRow drChild in dt_get_child.Rows)
                             {
-                                drChild[headerPrimaryKeyName] = headerprimarykeyname;
-                                drChild["EmptyDataFound"] = hasdata;
+                                drChild[headerPrimaryKeyName] = headerprimarykeyvalue;
+                                drChild["EmptyDataFound"] = emptyDataFound;
                             }
                             dt_get_child.AcceptChanges();
 
@@ -60,7 +60,7 @@ namespace Calleria.Tools.Common
 
                             foreach (listJsonDataTable jsonCheck in List_JsonToDataTable)
                             {
-                                if (jsonCheck.jsonArrayName.Equals(bsgFieldName))
+                                if (jsonCheck.jsonArrayName.Equals(fieldName))
                                 {
                                     jsonHold.jsonData = dt_get_child;
                                     jsonCheck.jsonData.Merge(dt_get_child);
@@ -74,20 +74,20 @@ namespace Calleria.Tools.Common
                                 List_JsonToDataTable.Add(jsonHold);
                             }
                         }
-                        catch (InvalidCastException ex)
+                        catch (InvalidCastException)
                         {
-                            string sc = ex.Message;
+                            //value is not an array
                         }
                     }
                 }
-                if (!foundheaderprimarykeyname && List_JsonToDataTable.Count > 0)
+                if (!foundheaderprimarykeyvalue && List_JsonToDataTable.Count > 0)
                 {
                     DataTable dtLastChild = List_JsonToDataTable[List_JsonToDataTable.Count - 1].jsonData;
                     DataRow[] drsetHeaderPrimaryKey = dtLastChild.Select(headerPrimaryKeyName + "=''");
                     foreach (DataRow drS in drsetHeaderPrimaryKey)
-                        drS[headerPrimaryKeyName] = headerprimarykeyname;
+                        drS[headerPrimaryKeyName] = headerprimarykeyvalue;
                     dtLastChild.AcceptChanges();
-                    foundheaderprimarykeyname = false;
+                    foundheaderprimarykeyvalue = false;
                 }
             }
             listJsonDataTable objJDTHeader = new listJsonDataTable();
