@@ -18,9 +18,7 @@ namespace Calleria.HQOutletDataSyncService
         {
             try
             {
-                
-                bool hasNoThread = false;
-                hasNoThread = (hqthreadPost == null ? true : false);
+                bool hasNoThread = hqthreadPost == null;
                 if (hqthreadPost != null)
                     if (hqthreadPost.IsAlive)
                         return;
@@ -86,12 +84,10 @@ namespace Calleria.HQOutletDataSyncService
                     bs.hods_active = Convert.ToBoolean(dr["hods_active"].ToString());
                     bs.hods_datasync_max_records_count = Convert.ToInt32(dr["hods_datasync_max_records_count"].ToString());
                     long lngHour = 0, lngMinute = 0, lngTimeSpane = 0;
-                    double dblTimeSpane = 0;
                     lngHour = bs.hods_interval_hour * 3600;
                     lngMinute = lngHour + (bs.hods_interval_minute * 60);
                     lngTimeSpane = bs.hods_interval_seconds + lngMinute;
-                    dblTimeSpane = lngTimeSpane * 1000;
-                    Interval = dblTimeSpane;
+                    Interval = lngTimeSpane * 1000;
                 }
                 if (bs.hods_active)
                 {
