@@ -26,16 +26,16 @@ namespace Calleria.HQOutletDataSyncService
                 BaseSetting bs = new BaseSetting();
                 bs.hods_datasync_max_records_count = 1000;
 
-                DataTable dt = Calleria.Tools.Common.SQLDT.dataTable("select cmp_id, cmp_outlet_registered_id from company_master with(nolock) where isnull(cmp_outlet_registered_id,0)>0", Calleria.Tools.Common.SQLConnection.getServerConnection(500));
+                DataTable dt = Calleria.Tools.Common.SQLDT.dataTable("select cmp_id, cmp_outlet_registered_id from company_master with(nolock) where isnull(cmp_outlet_registered_id,0)>0", Calleria.Tools.Common.SQLConnection.getServerConnection(HQOutletDataSyncProcess.QUERY_TIMEOUT_IN_SECONDS));
                 if (dt.Rows.Count.Equals(0))
                     throw new Exception("Company not register to HQ Server.");
 
 
-                object objRMVersion = Calleria.Tools.Common.SQLCMD.executeScalar("select rm_version from registration_master with(nolock)", Calleria.Tools.Common.SQLConnection.getServerConnection(500));
+                object objRMVersion = Calleria.Tools.Common.SQLCMD.executeScalar("select rm_version from registration_master with(nolock)", Calleria.Tools.Common.SQLConnection.getServerConnection(HQOutletDataSyncProcess.QUERY_TIMEOUT_IN_SECONDS));
                 objRMVersion = (objRMVersion == null ? 0 : objRMVersion);
                 decimal.TryParse(objRMVersion.ToString(), out bs.DatabaseVersion);
 
-                object objOptid = Calleria.Tools.Common.SQLCMD.executeScalar("select optid from options with(nolock) where optname='hqoutletdb'", Calleria.Tools.Common.SQLConnection.getServerConnection(500));
+                object objOptid = Calleria.Tools.Common.SQLCMD.executeScalar("select optid from options with(nolock) where optname='hqoutletdb'", Calleria.Tools.Common.SQLConnection.getServerConnection(HQOutletDataSyncProcess.QUERY_TIMEOUT_IN_SECONDS));
                 objOptid = (objOptid == null ? "0" : objOptid);
                 long optid = 0;
                 long.TryParse(objOptid.ToString(), out optid);
@@ -51,7 +51,7 @@ namespace Calleria.HQOutletDataSyncService
                 if (!bs.CompanyMaster_CRMCustomerId.Equals(optid))
                     throw new Exception("HQ CRM Id mismatched.");
 
-                DataTable dtHQsetting = Calleria.Tools.Common.SQLDT.dataTable("select * from hq_outlet_datasync_setting with(nolock)", Calleria.Tools.Common.SQLConnection.getServerConnection(500));
+                DataTable dtHQsetting = Calleria.Tools.Common.SQLDT.dataTable("select * from hq_outlet_datasync_setting with(nolock)", Calleria.Tools.Common.SQLConnection.getServerConnection(HQOutletDataSyncProcess.QUERY_TIMEOUT_IN_SECONDS));
                 if (dtHQsetting.Rows.Count.Equals(0))
                 {
                     //fetch data
@@ -69,7 +69,7 @@ namespace Calleria.HQOutletDataSyncService
                         throw new Exception("Not allowed for outlet registration due to HQ parent customer ID not equal to zero value. Please check CRM server.");
 
                     new HQOutletDatasyncSettingProcess(objLicenseData.HQServerURL, bs.CompanyMaster_CRMCustomerId.ToString(), bs.RegistrationMaster_CRMCustomerId.ToString(), objRMVersion.ToString(), bs.CompanyMaster_CompanyId.ToString());
-                    dtHQsetting = Calleria.Tools.Common.SQLDT.dataTable("select * from hq_outlet_datasync_setting with(nolock)", Calleria.Tools.Common.SQLConnection.getServerConnection(500));
+                    dtHQsetting = Calleria.Tools.Common.SQLDT.dataTable("select * from hq_outlet_datasync_setting with(nolock)", Calleria.Tools.Common.SQLConnection.getServerConnection(HQOutletDataSyncProcess.QUERY_TIMEOUT_IN_SECONDS));
                 }
                 if (dtHQsetting.Rows.Count.Equals(0))
                     throw new Exception("HQ Outlet Datasync setting no data.");

@@ -117,7 +117,7 @@ namespace Calleria.HQOutletDataSyncService
                     {
                         query = tp.Item1;
                         SqlCommand cmd = new SqlCommand(query, sqlCon, myTrans);
-                        cmd.CommandTimeout = 500;
+                        cmd.CommandTimeout = HQOutletDataSyncProcess.QUERY_TIMEOUT_IN_SECONDS;
                         queryValues = "";
                         foreach (Tuple<string, object> tpValue in tp.Item2)
                         {

@@ -44,7 +44,7 @@ namespace Calleria.HQOutletDataSyncService
                     listSettingValues.Add(hods_interval_seconds);
                     listSettingValues.Add(hods_datasync_max_records_count);
                     listSettingValues.Add(hods_active);
-                    Calleria.Tools.Common.SQLCMD.executeStoreProcedure(ref listSettingValues, "usp_hq_outlet_datasync_setting", 500);                    
+                    Calleria.Tools.Common.SQLCMD.executeStoreProcedure(ref listSettingValues, "usp_hq_outlet_datasync_setting", HQOutletDataSyncProcess.QUERY_TIMEOUT_IN_SECONDS);                    
                     break; 
                 }
             }

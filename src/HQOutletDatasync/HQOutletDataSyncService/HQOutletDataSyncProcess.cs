@@ -9,7 +9,7 @@ namespace Calleria.HQOutletDataSyncService
 {
     public class HQOutletDataSyncProcess
     {
-        private const int QUERY_TIMEOUT_IN_SECONDS = 500;
+        internal const int QUERY_TIMEOUT_IN_SECONDS = 500;
 
         public HQOutletDataSyncProcess(ref BaseSetting bs, bool GetDataCountOnly, out long HQDataCount)
         {
