@@ -93,8 +93,7 @@ namespace Calleria.HQOutletDataSyncService
                     listUpdateInsert.Add(new Tuple<string, List<Tuple<string, object>>>(sqlString, listInsertValues));
                 }
             }
-            List<Tuple<string, List<Tuple<string, object>>>> finalData = new List<Tuple<string, List<Tuple<string, object>>>>(listUpdateInsert);
-            return finalData;
+            return listUpdateInsert;
         }
         /// <summary>       
         /// This method used for execution update and insert operation using sql command
@@ -126,7 +125,7 @@ namespace Calleria.HQOutletDataSyncService
                             bool isDateTimeColumnType = false;
                             foreach(DataRow dr in drv)
                             {
-                                if(drv[0]["typename"].ToString().ToLower().Equals("datetime"))
+                                if(dr["typename"].ToString().ToLower().Equals("datetime"))
                                 {
                                     isDateTimeColumnType = true;
                                     break;
