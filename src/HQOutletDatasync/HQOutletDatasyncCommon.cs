@@ -35,14 +35,14 @@ namespace Calleria.HQOutletDataSyncService
                     WhereQuery = WhereQuery + (WhereQuery.Length > 0 ? " and " : "") + pkcfield + "= @where_" + pkcfield;
                     listWhereValues.Add(new Tuple<string, object>("@where_" + pkcfield, pkValue));
                 }
-                string UpdateExcludeColumns = "", InsertExcludeColumns = "";
+                List<string> UpdateExcludeColumns = new List<string>(), InsertExcludeColumns = new List<string>();
                 foreach (DataRow drExcludeColumns in dtExcludeColumn.Rows)
                 {
                     string ExcludeStatement = drExcludeColumns["hodsec_exclude_statement"].ToString();
                     if ("B,U".Contains(ExcludeStatement))
-                        UpdateExcludeColumns += "," + drExcludeColumns["hodsec_field_name"].ToString();
+                        UpdateExcludeColumns.AddRange(drExcludeColumns["hodsec_field_name"].ToString().ToLower().Split(',').Select(c => c.Trim()));
                     if ("B,I".Contains(ExcludeStatement))
-                        InsertExcludeColumns += "," + drExcludeColumns["hodsec_field_name"].ToString();
+                        InsertExcludeColumns.AddRange(drExcludeColumns["hodsec_field_name"].ToString().ToLower().Split(',').Select(c => c.Trim()));
                 }
 
                 DataRow[] drFind = FromDatabaseDataTable.Select(FilterQuery, FilterSortExpression);                
@@ -60,7 +60,7 @@ namespace Calleria.HQOutletDataSyncService
                             {
                                 string fVal = drF[dc.ColumnName].ToString(); //value from first table
                                 string sVal = dr[dc.ColumnName].ToString(); //value from second table
-                                if (!fVal.Equals(sVal) && !UpdateExcludeColumns.ToLower().Split(',').Select(c => c.Trim()).Contains(dc.ColumnName.ToLower()))
+                                if (!fVal.Equals(sVal) && !UpdateExcludeColumns.Contains(dc.ColumnName.ToLower()))
                                 {
                                     listUpdateField.Add(dc.ColumnName + "= @" + dc.ColumnName);
                                     listUpdateValues.Add(new Tuple<string, object>("@" + dc.ColumnName, sVal));
@@ -83,7 +83,7 @@ namespace Calleria.HQOutletDataSyncService
                     foreach (DataColumn dc in FromDatabaseDataTable.Columns)
                     {
                         string sVal = dr[dc.ColumnName].ToString(); //value from second table
-                        if (!InsertExcludeColumns.ToLower().Split(',').Select(c => c.Trim()).Contains(dc.ColumnName.ToLower()))
+                        if (!InsertExcludeColumns.Contains(dc.ColumnName.ToLower()))
                         {                                                        
                             listInsertField.Add(dc.ColumnName);
                             listInsertValues.Add(new Tuple<string, object>("@" + dc.ColumnName, sVal));
